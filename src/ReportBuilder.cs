@@ -69,7 +69,7 @@ namespace ReportGenerator
                 var headerTemplate = Handlebars.Compile(headerTemplateHtml);
 
                 // Prepare the company logo
-                string companyLogoBase64 = "data:image/svg+xml;base64," + Convert.ToBase64String(await GetFileBytesAsync("wwwroot\\icons\\dalnelor-logo.svg"));
+                string companyLogoBase64 = "data:image/svg+xml;base64," + Convert.ToBase64String(await GetFileBytesAsync("wwwroot/icons/dalnelor-logo.svg"));
 
                 // Compile the data
                 var headerData = new

@@ -1,7 +1,7 @@
 // Stand-in for the SelectPdf HTML-to-PDF converter, which can't be had here.
 // It holds only the members ReportBuilder calls, and hands the printing on to
 // PuppeteerSharp driving Debian's Chromium (/usr/bin/chromium, or the path in CHROMIUM_PATH).
-// Chromium prints the header and footer on every page.
+// Chromium prints the header and footer on every page, whatever DisplayOn* say, and AutoFitHeight is kept unused.
 using System.Globalization;
 using PuppeteerSharp;
 using PuppeteerSharp.Media;
@@ -27,7 +27,7 @@ namespace SelectPdf
         public bool DisplayFooter { get; set; }
     }
 
-    // An HTML section of a header or footer
+    // An HTML section of a header or footer; Chromium loads no address in these, so baseUrl goes unused
     public class PdfHtmlSection
     {
         public PdfHtmlSection(string html, string baseUrl)

@@ -187,8 +187,16 @@ namespace ReportGenerator
                 // Get the directory name for the Assembly's files
                 if (AssemblyDirectory != null)
                 {
+                    // Resolve the file's full path and keep it inside the Assembly's directory
+                    string directory = Path.GetFullPath(AssemblyDirectory + Path.DirectorySeparatorChar);
+                    string path = Path.GetFullPath(Path.Combine(directory, file));
+                    if (!path.StartsWith(directory, StringComparison.Ordinal))
+                    {
+                        throw new UnauthorizedAccessException($"The file '{file}' is outside the assembly's directory");
+                    }
+
                     // Load and return the file's contents as a byte array
-                    return await File.ReadAllBytesAsync(Path.Combine(AssemblyDirectory, file));
+                    return await File.ReadAllBytesAsync(path);
                 }
                 // No directory name was found, return an empty array
                 return [];

@@ -4,10 +4,10 @@ namespace ReportGenerator.Tests
 {
     public class ReportBuilderTests
     {
-        // Build a report for a device whose image is a tiny SVG in a temporary file
+        // Build a report for a device whose image is a tiny SVG in the assembly's directory
         private static Report NewReport(params Section[] sections)
         {
-            var image = Path.Combine(Path.GetTempPath(), $"device-{Guid.NewGuid()}.svg");
+            var image = Path.Combine(AppContext.BaseDirectory, $"device-{Guid.NewGuid()}.svg");
             File.WriteAllText(image, "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"10\" height=\"10\"><rect width=\"10\" height=\"10\"/></svg>");
             return new Report { DeviceName = "Pump P-7", DeviceImageUrl = image, HeaderTitle = "Pump sheet", HeaderDate = "Made", Sections = [.. sections] };
         }
@@ -56,9 +56,20 @@ namespace ReportGenerator.Tests
         public async Task MissingDeviceImageThrows()
         {
             var report = NewReport();
-            report.DeviceImageUrl = Path.Combine(Path.GetTempPath(), "no-such-device.svg");
+            report.DeviceImageUrl = "no-such-device.svg";
 
             await Assert.ThrowsAsync<FileNotFoundException>(() => new ReportBuilder().GenerateReport(report, "file:///"));
+        }
+
+        [Fact]
+        public async Task DeviceImageOutsideAssemblyDirectoryThrows()
+        {
+            var report = NewReport();
+            var outside = Path.Combine(Path.GetTempPath(), $"device-{Guid.NewGuid()}.svg");
+            File.Copy(report.DeviceImageUrl, outside);
+            report.DeviceImageUrl = Path.GetRelativePath(AppContext.BaseDirectory, outside);
+
+            await Assert.ThrowsAsync<UnauthorizedAccessException>(() => new ReportBuilder().GenerateReport(report, "file:///"));
         }
     }
 }

@@ -162,7 +162,7 @@ namespace ReportGenerator
                     // Save the final PDF report to the memory stream
                     doc.Save(ms);
 
-                    // Close the HTLM converter
+                    // Close the PDF document
                     doc.Close();
 
                     // Return the report's binary data from the memory stream
